@@ -32,7 +32,11 @@ namespace SiegeUpgradesEnglish.Tests
             Console.SetOut(_log);
         }
 
-        public void Dispose() => UnityEngine.Object.Destroy(_plugin);
+        public void Dispose()
+        {
+            UnityEngine.Object.Destroy(_plugin);
+            Directory.Delete(Paths.ConfigPath, true);
+        }
 
         /// <summary>Sets Mode in Plugin's .cfg, loads the target (unless told not to), then Plugin, and runs a frame.</summary>
         private void Load(TranslationMode mode, bool target = true)
