@@ -103,6 +103,17 @@ namespace SiegeUpgradesEnglish.Tests
         }
 
         [Fact]
+        public void OtherTargetVersionIsWarnedOfAndStillTranslated()
+        {
+            new SiegeUpgradesPlugin().SendMessage("Awake");
+            Chainloader.PluginInfos[Plugin.TargetGuid].Metadata = new BepInPlugin(Plugin.TargetGuid, "SiegeUpgrades", "1.2.0");
+            Load(TranslationMode.AlwaysEnglish, target: false);
+
+            Assert.Contains("Translations were written for SiegeUpgrades 1.1.0, found 1.2.0.", _log.ToString());
+            Assert.Equal(English, new SiegeWindow().Text());
+        }
+
+        [Fact]
         public void OnDestroyRemovesPatches()
         {
             Load(TranslationMode.AlwaysEnglish);

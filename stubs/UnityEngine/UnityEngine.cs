@@ -26,7 +26,6 @@ namespace UnityEngine
     public enum FindObjectsSortMode
     {
         None,
-        InstanceID,
     }
 
     public class MonoBehaviour : Object
