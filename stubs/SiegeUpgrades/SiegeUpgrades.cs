@@ -18,14 +18,12 @@ namespace SiegeUpgrades
     internal static class SiegeConfig
     {
         public static ConfigEntry<float> Damage;
-        public static ConfigEntry<int> Range;
-        public static ConfigEntry<float> Cooldown;
 
         public static void Bind(ConfigFile config)
         {
             Damage = config.Bind("Siege", "Damage", 0.25f, "Dano extra por nível de melhoria (0.25 = +25%).");
-            Range = config.Bind("Siege", "Range", 12, "Alcance das torres, em metros.");
-            Cooldown = config.Bind("Siege", "Cooldown", 1.5f, "Segundos entre dois disparos.");
+            config.Bind("Siege", "Range", 12, "Alcance das torres, em metros.");
+            config.Bind("Siege", "Cooldown", 1.5f, "Segundos entre dois disparos.");
         }
     }
 }
