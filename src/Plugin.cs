@@ -145,7 +145,7 @@ namespace SiegeUpgradesEnglish
             ApplyConfigLanguage();
         }
 
-        /// <summary>Looks a literal up in the dictionary (the injected calls only fire when English is on, but keep it safe).</summary>
+        /// <summary>Looks a literal up in the dictionary. The injected calls run in every mode, so English decides here.</summary>
         public static string T(string s) => English && Translations.Literals.TryGetValue(s, out var t) ? t : s;
 
         private void PatchLiterals()
@@ -196,7 +196,7 @@ namespace SiegeUpgradesEnglish
             }
         }
 
-        /// <summary>After each ldstr of a string we have: replace it with T(s) of the original.</summary>
+        /// <summary>After each ldstr of a string that has a translation, adds a call that replaces it with T(s).</summary>
         private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
         {
             var translate = AccessTools.Method(typeof(Plugin), nameof(T));
