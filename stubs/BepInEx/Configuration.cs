@@ -33,13 +33,9 @@ namespace BepInEx.Configuration
             }
         }
 
-        /// <summary>Returns the entry already bound under section and key, else binds a new one,
-        /// taking the value in the file if there is one, and saves.</summary>
+        /// <summary>Binds a new entry, taking the value in the file if there is one, and saves.</summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            if (_entries.FirstOrDefault(e => e.Definition.Section == section && e.Definition.Key == key) is ConfigEntry<T> bound)
-                return bound;
-
             var value = defaultValue;
             if (_fileValues.TryGetValue((section, key), out var text))
                 value = (T)(typeof(T).IsEnum ? Enum.Parse(typeof(T), text) : Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture));
